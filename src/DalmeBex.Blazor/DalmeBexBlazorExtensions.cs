@@ -1,5 +1,6 @@
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
+using Microsoft.Extensions.Localization;
 using DalmeBex.Blazor.Localization;
 using DalmeBex.Configuration;
 using DalmeBex.Services;
@@ -25,6 +26,7 @@ public static class DalmeBexBlazorExtensions
         // TryAdd keeps a single DbMaskingText registration whether AddBlazorUi or UseTexts runs
         // first, or both run.
         builder.Services.TryAddScoped<DbMaskingText>();
+        AddTextSource(builder.Services);
         return builder.UseUserAccessor<BlazorUserAccessor>();
     }
 
@@ -34,6 +36,7 @@ public static class DalmeBexBlazorExtensions
     {
         // Lets UseTexts work on its own, without AddBlazorUi.
         builder.Services.TryAddScoped<DbMaskingText>();
+        AddTextSource(builder.Services);
         // Plain AddScoped adds a registration on every call; resolving a single
         // IDbMaskingTextProvider yields the last one registered.
         builder.Services.AddScoped<IDbMaskingTextProvider, TProvider>();
@@ -43,4 +46,15 @@ public static class DalmeBexBlazorExtensions
     /// <summary>Uses <c>IStringLocalizer&lt;TResource&gt;</c> (.resx) as the text source.</summary>
     public static DalmeBexBuilder UseTextsFrom<TResource>(this DalmeBexBuilder builder)
         => builder.UseTexts<StringLocalizerTextProvider<TResource>>();
+
+    /// <summary>
+    /// The localizer <see cref="DbMaskingText"/> takes: the registered provider's, else the built-in
+    /// English texts (Localization/DbMaskingText.resx).
+    /// </summary>
+    private static void AddTextSource(IServiceCollection services)
+    {
+        services.AddLocalization();
+        services.TryAddScoped<IStringLocalizer>(sp =>
+            sp.GetService<IDbMaskingTextProvider>()?.Localizer ?? sp.GetRequiredService<IStringLocalizer<DbMaskingText>>());
+    }
 }

@@ -3,6 +3,7 @@ using Microsoft.Extensions.Options;
 using DalmeBex.Configuration;
 using DalmeBex.Localization;
 using DalmeBex.Models;
+using DalmeBex.Services;
 
 namespace DalmeBex.Blazor.Localization;
 
@@ -62,4 +63,21 @@ public sealed class DbMaskingText
 
         return TranslatableText.Apply(text, new LocalizedTextSource(_localizer));
     }
+
+    /// <summary>The text of an enum value, key <c>Enum.&lt;TypeName&gt;.&lt;Name&gt;</c>.</summary>
+    public string Enum(System.Enum value) => this[$"Enum.{value.GetType().Name}.{value}"];
+
+    /// <summary>
+    /// A <see cref="MaskingException"/> as <c>Errors.&lt;Code&gt;</c> with its arguments, falling back to
+    /// its message; any other exception gives its message.
+    /// </summary>
+    public string Error(Exception exception) =>
+        exception is MaskingException masking
+            ? Texts.Find($"Errors.{masking.Code}", masking.Args) ?? masking.Message
+            : exception.Message;
+
+    /// <summary>The text's key with its arguments, falling back to its English text.</summary>
+    public string Message(TranslatableText text) => TranslatableText.Apply(text, Texts);
+
+    private LocalizedTextSource Texts => new(_localizer, $"{DomainPrefix}.");
 }

@@ -230,8 +230,8 @@ public class DashboardView : DbMaskingComponentBase
         b.CloseElement();
         b.AddMarkupContent(89, "\n                            ");
         b.OpenElement(90, "td");
-        // Auto gets its own label instead of the enum's display name.
-        b.AddContent(91, p.Provider == DatabaseProviderType.Auto ? T["Dashboard.EngineAuto"] : T.Enum(p.Provider));
+        // Generic (auto-detect) gets its own label instead of the enum's display name.
+        b.AddContent(91, p.Provider == DatabaseProviderType.Generic ? T["Dashboard.EngineAuto"] : T.Enum(p.Provider));
         b.CloseElement();
         b.AddMarkupContent(92, "\n                            ");
         b.OpenElement(93, "td");
@@ -241,8 +241,8 @@ public class DashboardView : DbMaskingComponentBase
         b.AddMarkupContent(96, "\n                            ");
         b.OpenElement(97, "td");
         b.AddAttribute(98, "class", "dbm-num");
-        // The count means exempt users under ExemptUsers and masked users under every other scope.
-        b.AddContent(99, p.Scope == MaskingScope.ExemptUsers
+        // The count means exempt users under ApplyToExceptListed and masked users under every other scope.
+        b.AddContent(99, p.Scope == MaskingScope.ApplyToExceptListed
             ? T["Dashboard.UsersExempt", p.Users.Count]
             : T["Dashboard.UsersMasked", p.Users.Count]);
         b.CloseElement();
