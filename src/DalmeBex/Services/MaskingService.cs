@@ -108,29 +108,11 @@ public sealed class MaskingService(
         }
     }
 
-    public async Task<DatabaseSchema> GetSchemaAsync(string name, DatabaseProviderType provider, bool force = false)
-    {
-        var (engine, connection) = await ResolveAsync(name, provider);
-        var key = $"{name}|{engine.ProviderType}";
-        if (force || !_schemas.TryGetValue(key, out var schema))
-        {
-            await using var db = await OpenAsync(engine, connection);
-            _schemas[key] = schema = await engine.GetSchemaAsync(db);
-        }
-        return schema;
-    }
+    public Task<DatabaseSchema> GetSchemaAsync(string name, DatabaseProviderType provider, bool force = false) =>
+        CachedAsync(_schemas, name, provider, force, (engine, db) => engine.GetSchemaAsync(db));
 
-    public async Task<IReadOnlyList<DatabaseUser>> GetUsersAsync(string name, DatabaseProviderType provider, bool force = false)
-    {
-        var (engine, connection) = await ResolveAsync(name, provider);
-        var key = $"{name}|{engine.ProviderType}";
-        if (force || !_users.TryGetValue(key, out var users))
-        {
-            await using var db = await OpenAsync(engine, connection);
-            _users[key] = users = await engine.GetUsersAsync(db);
-        }
-        return users;
-    }
+    public Task<IReadOnlyList<DatabaseUser>> GetUsersAsync(string name, DatabaseProviderType provider, bool force = false) =>
+        CachedAsync(_users, name, provider, force, (engine, db) => engine.GetUsersAsync(db));
 
     public IReadOnlyList<MaskingSuggestion> SuggestRules(DatabaseSchema schema)
     {
@@ -158,23 +140,15 @@ public sealed class MaskingService(
         return suggestions;
     }
 
-    public async Task<MaskingScript> GenerateScriptAsync(MaskingProfile profile, bool remove)
-    {
-        var (engine, connection) = await ResolveAsync(profile.ConnectionName, profile.Provider);
-        await using var db = await OpenAsync(engine, connection);
-        return await engine.GenerateScriptAsync(db, profile, remove);
-    }
+    public Task<MaskingScript> GenerateScriptAsync(MaskingProfile profile, bool remove) =>
+        WithConnectionAsync(profile, (engine, db) => engine.GenerateScriptAsync(db, profile, remove));
 
     public Task<MaskingExecutionResult> ApplyAsync(MaskingProfile profile) => ExecuteAsync(profile, remove: false);
 
     public Task<MaskingExecutionResult> RemoveAsync(MaskingProfile profile) => ExecuteAsync(profile, remove: true);
 
-    public async Task<DataPreview> PreviewDataAsync(MaskingProfile profile, string schema, string table, string? user)
-    {
-        var (engine, connection) = await ResolveAsync(profile.ConnectionName, profile.Provider);
-        await using var db = await OpenAsync(engine, connection);
-        return await engine.PreviewAsync(db, profile, schema, table, user);
-    }
+    public Task<DataPreview> PreviewDataAsync(MaskingProfile profile, string schema, string table, string? user) =>
+        WithConnectionAsync(profile, (engine, db) => engine.PreviewAsync(db, profile, schema, table, user));
 
     /// <summary>
     /// Runs the script, in one transaction where the engine has them, up to the first failing
@@ -245,6 +219,28 @@ public sealed class MaskingService(
         var engine = GetProvider(type)
                      ?? throw new MaskingException("NoEngine", $"No database engine is installed for connection {name} ({type}).", name, type);
         return (engine, connection);
+    }
+
+    /// <summary>The engine's answer for the connection, cached per connection and engine until forced.</summary>
+    private async Task<T> CachedAsync<T>(ConcurrentDictionary<string, T> cache, string name, DatabaseProviderType provider, bool force,
+        Func<IDatabaseMaskingProvider, DbConnection, Task<T>> read)
+    {
+        var (engine, connection) = await ResolveAsync(name, provider);
+        var key = $"{name}|{engine.ProviderType}";
+        if (force || !cache.TryGetValue(key, out var value))
+        {
+            await using var db = await OpenAsync(engine, connection);
+            cache[key] = value = await read(engine, db);
+        }
+        return value;
+    }
+
+    /// <summary>Runs the action on an open connection of the profile's connection and engine.</summary>
+    private async Task<T> WithConnectionAsync<T>(MaskingProfile profile, Func<IDatabaseMaskingProvider, DbConnection, Task<T>> action)
+    {
+        var (engine, connection) = await ResolveAsync(profile.ConnectionName, profile.Provider);
+        await using var db = await OpenAsync(engine, connection);
+        return await action(engine, db);
     }
 
     private static async Task<DbConnection> OpenAsync(IDatabaseMaskingProvider engine, MaskingConnection connection)
