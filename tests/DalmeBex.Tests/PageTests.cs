@@ -191,12 +191,13 @@ public class PageTests : PageTest
         editor.FindAll("label.dbm-user").Single(l => l.TextContent.Contains("analyst@127.0.0.1")).QuerySelector("input")!.Change(true);
         Assert.EndsWith("1 users", editor.Find(".dbm-head-meta").TextContent.Trim());
 
-        editor.Find(".dbm-inline-form input").Change("  ");
+        editor.Find(".dbm-inline-form input").Input("  ");
         await Click(editor, "Add user");
-        editor.Find(".dbm-inline-form input").Change("ghost@%");
+        editor.Find(".dbm-inline-form input").Input("ghost@%");
         editor.Find(".dbm-inline-form input").KeyDown(new Microsoft.AspNetCore.Components.Web.KeyboardEventArgs { Key = "Enter" });
         Assert.Equal("ghost@% ×", editor.Find(".dbm-chip").TextContent);
         Assert.EndsWith("2 users", editor.Find(".dbm-head-meta").TextContent.Trim());
+        Assert.Equal("", editor.Find(".dbm-inline-form input").GetAttribute("value"));
         editor.Find(".dbm-chip-x").Click();
         Assert.Empty(editor.FindAll(".dbm-chip"));
     }
