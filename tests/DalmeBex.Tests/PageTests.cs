@@ -16,13 +16,13 @@ public class PageTests : PageTest
         return editor;
     }
 
-    private IRenderedComponent<ProfileEditorView> Editor(int? id = null, string? tab = null)
+    private async Task<IRenderedComponent<ProfileEditorView>> Editor(int? id = null, string? tab = null)
     {
         var editor = Loaded(Render<ProfileEditorView>(p => p.Add(x => x.Id, id)));
         if (tab is not null)
         {
             editor.WaitForAssertion(() => Assert.Contains("dalmebex_test.people", editor.Markup), Wait);
-            editor.FindAll(".dbm-tab").First(t => t.TextContent.Contains(tab)).Click();
+            await editor.FindAll(".dbm-tab").First(t => t.TextContent.Contains(tab)).ClickAsync(new());
         }
         return editor;
     }
@@ -39,7 +39,7 @@ public class PageTests : PageTest
         var cells = picker.FindAll("tbody tr")[0].QuerySelectorAll("td").Select(c => c.TextContent.Trim()).ToList();
         Assert.Equal(["People", "Draft", "MySQL Test", "1", "1", DateTimeOffset.Now.ToString("d")], cells.Take(6));
         Assert.Contains("all except 0", Rows(picker)[1]);
-        picker.Find(".dbm-search").Input("hr view");
+        await picker.Find(".dbm-search").InputAsync(new ChangeEventArgs { Value = "hr view" });
         Assert.Contains("Staff", Assert.Single(Rows(picker)));
     }
 
@@ -76,9 +76,9 @@ public class PageTests : PageTest
         var profile = await SaveProfileAsync();
         var nav = Services.GetRequiredService<NavigationManager>();
         var picker = Render<ProfilePickerView>();
-        picker.WaitForAssertion(() => Assert.Single(Rows(picker)), Wait);
+        picker.WaitForAssertion(() => Assert.Contains("MySQL", picker.Find("tbody tr").TextContent), Wait);
 
-        picker.Find("tbody tr").Click();
+        await picker.Find("tbody tr").ClickAsync(new());
         Assert.EndsWith($"/dbmasking/profiles/{profile.Id}", nav.Uri);
         await Click(picker, "New profile");
         Assert.EndsWith("/dbmasking/profiles/new", nav.Uri);
@@ -130,7 +130,7 @@ public class PageTests : PageTest
     public async Task Connection_tab_preselects_the_connection_tests_it_and_loads_the_schema()
     {
         Host();
-        var editor = Editor();
+        var editor = await Editor();
         Assert.Equal("Auto-detect (MySQL)", editor.FindAll("select")[1].QuerySelector("option")!.TextContent);
         Assert.Equal("Test", editor.Find("select").GetAttribute("value"));
 
@@ -145,7 +145,7 @@ public class PageTests : PageTest
     {
         Host(null, ("DalmeBex:Connections:0:Provider", "MySql"),
             ("DalmeBex:Connections:0:ConnectionString", TestDatabase.ConnectionString(password: "wrong")));
-        var editor = Editor();
+        var editor = await Editor();
         await Click(editor, "Test connection");
         Assert.Contains("Connection failed: Access denied", editor.Find(".dbm-alert-error").TextContent);
     }
@@ -154,8 +154,8 @@ public class PageTests : PageTest
     public async Task Columns_tab_masks_columns_with_functions_their_type_allows()
     {
         Host();
-        var editor = Editor((await SaveProfileAsync()).Id, "Columns");
-        editor.Find(".dbm-toolbar .dbm-search").Input("people");
+        var editor = await Editor((await SaveProfileAsync()).Id, "Columns");
+        await editor.Find(".dbm-toolbar .dbm-search").InputAsync(new ChangeEventArgs { Value = "people" });
         await Click(editor, "Mask all");
         Assert.Contains("4 of 5 masked", editor.Find(".dbm-tbl-head").TextContent);
         Assert.True(ColumnRow(editor, "location").QuerySelector("input")!.HasAttribute("disabled"));
@@ -163,17 +163,17 @@ public class PageTests : PageTest
         await Click(editor, "Auto-detect sensitive");
         Assert.Equal("2 sensitive columns found, 2 newly masked.", editor.Find(".dbm-alert-info").TextContent);
         Assert.Contains("E-mail address", ColumnRow(editor, "email").TextContent);
-        editor.Find(".dbm-check input").Change(true);
+        await editor.Find(".dbm-check input").ChangeAsync(new ChangeEventArgs { Value = true });
         Assert.Equal(2, editor.FindAll(".dbm-colname").Count);
 
         Assert.Equal(["Default", "E-mail", "Partial", "Custom text"], ColumnRow(editor, "email").QuerySelectorAll("option").Select(o => o.TextContent));
-        ColumnRow(editor, "email").QuerySelector("select")!.Change("Partial");
-        void Set(int input, string value) => ColumnRow(editor, "email").QuerySelectorAll("input.dbm-input")[input].Change(value);
-        Set(0, "1");
-        Set(1, "***");
-        Set(2, "2");
+        await ColumnRow(editor, "email").QuerySelector("select")!.ChangeAsync(new ChangeEventArgs { Value = "Partial" });
+        Task Set(int input, string value) => ColumnRow(editor, "email").QuerySelectorAll("input.dbm-input")[input].ChangeAsync(new ChangeEventArgs { Value = value });
+        await Set(0, "1");
+        await Set(1, "***");
+        await Set(2, "2");
         Assert.Equal("J***th", ColumnRow(editor, "email").QuerySelector(".dbm-example")!.TextContent);
-        Set(2, "-1");
+        await Set(2, "-1");
         Assert.Equal("The suffix length cannot be negative.", ColumnRow(editor, "email").QuerySelector(".dbm-text-error")!.TextContent);
     }
 
@@ -181,24 +181,24 @@ public class PageTests : PageTest
     public async Task Users_tab_chooses_the_scope_and_the_database_accounts()
     {
         Host();
-        var editor = Editor((await Store.SaveProfileAsync(new MaskingProfile { Name = "P", ConnectionName = "Test" })).Id, "Users");
-        editor.FindAll("input[type=radio]")[1].Change(true);
+        var editor = await Editor((await Store.SaveProfileAsync(new MaskingProfile { Name = "P", ConnectionName = "Test" })).Id, "Users");
+        await editor.FindAll("input[type=radio]")[1].ChangeAsync(new ChangeEventArgs { Value = true });
         Assert.Equal("Users who see real data", editor.Find("h3").TextContent);
 
         var you = editor.FindAll("label.dbm-user").Single(l => l.TextContent.Contains("dalmebex_app@127.0.0.1"));
         Assert.Contains("you", you.TextContent);
         Assert.Contains("Global SELECT privilege", editor.FindAll("label.dbm-user").Single(l => l.TextContent.Contains("root@localhost")).TextContent);
-        editor.FindAll("label.dbm-user").Single(l => l.TextContent.Contains("analyst@127.0.0.1")).QuerySelector("input")!.Change(true);
+        await editor.FindAll("label.dbm-user").Single(l => l.TextContent.Contains("analyst@127.0.0.1")).QuerySelector("input")!.ChangeAsync(new ChangeEventArgs { Value = true });
         Assert.EndsWith("1 users", editor.Find(".dbm-head-meta").TextContent.Trim());
 
-        editor.Find(".dbm-inline-form input").Input("  ");
+        await editor.Find(".dbm-inline-form input").InputAsync(new ChangeEventArgs { Value = "  " });
         await Click(editor, "Add user");
-        editor.Find(".dbm-inline-form input").Input("ghost@%");
-        editor.Find(".dbm-inline-form input").KeyDown(new Microsoft.AspNetCore.Components.Web.KeyboardEventArgs { Key = "Enter" });
+        await editor.Find(".dbm-inline-form input").InputAsync(new ChangeEventArgs { Value = "ghost@%" });
+        await editor.Find(".dbm-inline-form input").KeyDownAsync(new Microsoft.AspNetCore.Components.Web.KeyboardEventArgs { Key = "Enter" });
         Assert.Equal("ghost@% ×", editor.Find(".dbm-chip").TextContent);
         Assert.EndsWith("2 users", editor.Find(".dbm-head-meta").TextContent.Trim());
         Assert.Equal("", editor.Find(".dbm-inline-form input").GetAttribute("value"));
-        editor.Find(".dbm-chip-x").Click();
+        await editor.Find(".dbm-chip-x").ClickAsync(new());
         Assert.Empty(editor.FindAll(".dbm-chip"));
     }
 
@@ -206,13 +206,13 @@ public class PageTests : PageTest
     public async Task Save_requires_name_and_connection_then_stores_audits_and_shows_the_address()
     {
         Host();
-        var editor = Editor();
+        var editor = await Editor();
         await editor.Find("select").ChangeAsync(new ChangeEventArgs { Value = "" });
         await Click(editor, "Save");
         Assert.Equal("A profile name is required. A connection is required.", editor.Find(".dbm-alert-error").TextContent);
         Assert.Empty(await Store.GetProfilesAsync());
 
-        editor.Find("input.dbm-input").Change("People");
+        await editor.Find("input.dbm-input").ChangeAsync(new ChangeEventArgs { Value = "People" });
         await editor.Find("select").ChangeAsync(new ChangeEventArgs { Value = "Test" });
         await Click(editor, "Save");
         Assert.Equal("Saved.", editor.Find(".dbm-alert-info").TextContent);
@@ -227,7 +227,7 @@ public class PageTests : PageTest
     {
         Host();
         var profile = await SaveProfileAsync(Rule("email", MaskFunctionType.Email));
-        var editor = Editor(profile.Id, "Script");
+        var editor = await Editor(profile.Id, "Script");
         async Task<string?> View() => (await TestDatabase.Column("SELECT TABLE_NAME FROM information_schema.VIEWS WHERE TABLE_NAME = 'people_masked'")).SingleOrDefault() as string;
 
         await Click(editor, "Generate apply script");
@@ -258,7 +258,7 @@ public class PageTests : PageTest
     public async Task Read_only_UI_hides_apply_and_remove()
     {
         Host(null, ("DalmeBex:ReadOnlyUi", "true"));
-        var editor = Editor((await SaveProfileAsync(Rule("email", MaskFunctionType.Email))).Id, "Script");
+        var editor = await Editor((await SaveProfileAsync(Rule("email", MaskFunctionType.Email))).Id, "Script");
         Assert.Equal(["Generate apply script", "Generate remove script"], editor.FindAll(".dbm-card button").Select(b => b.TextContent));
     }
 
@@ -266,15 +266,15 @@ public class PageTests : PageTest
     public async Task Preview_shows_masked_rows_for_a_listed_account_and_real_ones_for_the_connection_user()
     {
         Host();
-        var editor = Editor((await SaveProfileAsync(Rule("email", MaskFunctionType.Email))).Id, "Preview");
-        editor.FindAll(".dbm-inline-form select")[0].Change("dalmebex_test.people");
-        editor.FindAll(".dbm-inline-form select")[1].Change("analyst@127.0.0.1");
+        var editor = await Editor((await SaveProfileAsync(Rule("email", MaskFunctionType.Email))).Id, "Preview");
+        await editor.FindAll(".dbm-inline-form select")[0].ChangeAsync(new ChangeEventArgs { Value = "dalmebex_test.people" });
+        await editor.FindAll(".dbm-inline-form select")[1].ChangeAsync(new ChangeEventArgs { Value = "analyst@127.0.0.1" });
         List<string> Emails() => editor.FindAll(".dbm-table tbody tr").Select(r => r.Children[2].TextContent).ToList();
 
         await editor.Find(".dbm-inline-form .dbm-btn-primary").ClickAsync(new());
         Assert.Equal(["aXXX@XXXX.com", "aXXX@XXXX.com"], Emails());
         Assert.Equal("2 rows as analyst@127.0.0.1.", editor.Find("p.dbm-small").TextContent);
-        editor.FindAll(".dbm-inline-form select")[1].Change("");
+        await editor.FindAll(".dbm-inline-form select")[1].ChangeAsync(new ChangeEventArgs { Value = "" });
         await editor.Find(".dbm-inline-form .dbm-btn-primary").ClickAsync(new());
         Assert.Equal(["ada@example.com", "alan@example.com"], Emails());
     }
