@@ -127,6 +127,21 @@ public class PageTests : PageTest
     }
 
     [Fact]
+    public async Task Dashboard_import_loads_a_file_and_shows_a_too_large_one_as_the_import_error()
+    {
+        Host();
+        var dashboard = Render<DashboardView>();
+        await Click(dashboard, "Import profile");
+        var file = dashboard.FindComponent<Microsoft.AspNetCore.Components.Forms.InputFile>();
+        await dashboard.InvokeAsync(() => file.UploadFiles(InputFileContent.CreateFromText("{ }", "people.json")));
+        Assert.Equal("{ }", dashboard.Find("textarea").GetAttribute("value"));
+
+        await dashboard.InvokeAsync(() => file.UploadFiles(InputFileContent.CreateFromBinary(new byte[5 * 1024 * 1024 + 1], "big.json")));
+        dashboard.WaitForAssertion(() => Assert.NotEmpty(dashboard.Find(".dbm-modal .dbm-alert-error").TextContent), Wait);
+        Assert.Equal("{ }", dashboard.Find("textarea").GetAttribute("value"));
+    }
+
+    [Fact]
     public async Task Connection_tab_preselects_the_connection_tests_it_and_loads_the_schema()
     {
         Host();

@@ -555,9 +555,14 @@ public class DashboardView : DbMaskingComponentBase
     private async Task LoadImportFileAsync(InputFileChangeEventArgs e)
     {
         // Reads are capped at 5 × 1024 × 1024 = 5,242,880 bytes, and OpenReadStream throws for
-        // larger files. The file text replaces whatever is in the textarea.
-        using var reader = new StreamReader(e.File.OpenReadStream(5 * 1024 * 1024));
-        _importJson = await reader.ReadToEndAsync();
+        // larger files; a failed read is shown as the import error. The file text replaces
+        // whatever is in the textarea.
+        try
+        {
+            using var reader = new StreamReader(e.File.OpenReadStream(5 * 1024 * 1024));
+            _importJson = await reader.ReadToEndAsync();
+        }
+        catch (Exception ex) { _importError = T.Error(ex); }
     }
 
     private async Task ImportAsync()
