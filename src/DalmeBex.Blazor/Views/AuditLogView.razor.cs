@@ -1,12 +1,17 @@
+using Microsoft.AspNetCore.Components;
+using DalmeBex.Blazor.Localization;
+using DalmeBex.Models;
+using DalmeBex.Store;
+
 namespace DalmeBex.Blazor.Views;
 
-public partial class AuditLogView : DalmeBex.Blazor.Localization.DbMaskingComponentBase
+public partial class AuditLogView : DbMaskingComponentBase
 {
-    [Microsoft.AspNetCore.Components.InjectAttribute] private DalmeBex.Store.IMaskingProfileStore Store { get; set; } = null!;
+    [Inject] private IMaskingProfileStore Store { get; set; } = null!;
 
     protected override async Task OnInitializedAsync() => await LoadAsync();
 
-    private IReadOnlyList<DalmeBex.Models.MaskingAuditEntry>? _entries;
+    private IReadOnlyList<MaskingAuditEntry>? _entries;
     private readonly HashSet<long> _open = new();
 
     /// <summary>
