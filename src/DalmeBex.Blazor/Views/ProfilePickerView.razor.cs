@@ -42,7 +42,7 @@ public partial class ProfilePickerView : DbMaskingComponentBase
 
         var status = await Masking.GetConnectionStatusAsync();
         _status = status.ToDictionary(s => s.Name, s => s.Reachable, StringComparer.OrdinalIgnoreCase);
-        // A provider value of 0 is shown as no provider in the list.
+        // Generic (nothing detected) is shown as no provider in the list.
         _providers = status.ToDictionary(s => s.Name, s => s.Provider, StringComparer.OrdinalIgnoreCase);
     }
 
