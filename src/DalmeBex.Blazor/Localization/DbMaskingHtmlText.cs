@@ -31,7 +31,7 @@ public static class DbMaskingHtmlText
             {
                 null => "",
                 string s => WebUtility.HtmlEncode(s),
-                IFormattable f and (ValueType) => f,
+                IFormattable f and ValueType => f,
                 var other => WebUtility.HtmlEncode(other.ToString() ?? ""),
             };
         }

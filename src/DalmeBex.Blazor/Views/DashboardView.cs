@@ -349,9 +349,9 @@ public class DashboardView : DbMaskingComponentBase
                 // Only the connection named in _testing is disabled, and _testing holds one name
                 // at a time.
                 b.AddAttribute(159, "disabled", _testing == c.Name);
-                // The Func<Task> cast selects the async overload, so the component re-renders
-                // after TestAsync completes.
-                b.AddAttribute(160, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, (Func<Task>)(() => TestAsync(c.Name))));
+                // The lambda returns TestAsync's task, so the async overload is chosen and the
+                // component re-renders after TestAsync completes.
+                b.AddAttribute(160, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => TestAsync(c.Name)));
                 b.AddContent(161, _testing == c.Name ? T["Dashboard.Testing"] : T["Dashboard.Test"]);
                 b.CloseElement();
                 b.CloseElement();
@@ -410,7 +410,7 @@ public class DashboardView : DbMaskingComponentBase
         b.AddComponentParameter(189, "Danger", true);
         b.AddComponentParameter(190, "OnConfirm", EventCallback.Factory.Create(this, DeleteAsync));
         b.AddComponentParameter(191, "Visible", DeleteVisible);
-        b.AddComponentParameter(192, "VisibleChanged", EventCallback.Factory.Create<bool>(this, (Action<bool>)(value => DeleteVisible = value)));
+        b.AddComponentParameter(192, "VisibleChanged", EventCallback.Factory.Create<bool>(this, value => DeleteVisible = value));
         b.AddAttribute(193, "ChildContent", (RenderFragment)(content =>
         {
             content.OpenElement(194, "p");
@@ -453,7 +453,7 @@ public class DashboardView : DbMaskingComponentBase
         // changed, so it does not overwrite the user's text. The field commits on change (blur),
         // not per keystroke.
         b.AddAttribute(218, "value", BindConverter.FormatValue(_importJson));
-        b.AddAttribute(219, "onchange", EventCallback.Factory.CreateBinder(this, (Action<string>)(value => _importJson = value), _importJson));
+        b.AddAttribute(219, "onchange", EventCallback.Factory.CreateBinder(this, value => _importJson = value, _importJson));
         b.SetUpdatesAttributeName("value");
         b.CloseElement();
         b.AddMarkupContent(220, "\n            ");
@@ -466,7 +466,7 @@ public class DashboardView : DbMaskingComponentBase
         b.OpenElement(226, "input");
         b.AddAttribute(227, "class", "dbm-input");
         b.AddAttribute(228, "value", BindConverter.FormatValue(_importName));
-        b.AddAttribute(229, "onchange", EventCallback.Factory.CreateBinder(this, (Action<string>)(value => _importName = value), _importName));
+        b.AddAttribute(229, "onchange", EventCallback.Factory.CreateBinder(this, value => _importName = value, _importName));
         b.SetUpdatesAttributeName("value");
         b.CloseElement();
         b.CloseElement();
