@@ -67,7 +67,7 @@ public class EngineTests : PageTest
             Assert.False(result.Success);
             Assert.Equal((0, 2), (result.StatementsExecuted, result.TotalStatements));
             Assert.Contains("`blocked_masked`", result.FailedStatement);
-            Assert.Empty(await TestDatabase.Column("SELECT TABLE_NAME FROM information_schema.VIEWS WHERE TABLE_NAME = 'people_masked'"));
+            Assert.Empty(await TestDatabase.Column("SELECT TABLE_NAME FROM information_schema.VIEWS WHERE TABLE_SCHEMA = DATABASE() AND TABLE_NAME = 'people_masked'"));
             Assert.Equal(ProfileStatus.Draft, (await Store.GetProfileAsync(profile.Id))!.Status);
             var audit = (await Store.GetAuditAsync(profile.Id, 10)).Single();
             Assert.Equal((AuditAction.Applied, false, result.Error), (audit.Action, audit.Success, audit.Error));

@@ -243,7 +243,7 @@ public class PageTests : PageTest
         Host();
         var profile = await SaveProfileAsync(Rule("email", MaskFunctionType.Email));
         var editor = await Editor(profile.Id, "Script");
-        async Task<string?> View() => (await TestDatabase.Column("SELECT TABLE_NAME FROM information_schema.VIEWS WHERE TABLE_NAME = 'people_masked'")).SingleOrDefault() as string;
+        async Task<string?> View() => (await TestDatabase.Column("SELECT TABLE_NAME FROM information_schema.VIEWS WHERE TABLE_SCHEMA = DATABASE() AND TABLE_NAME = 'people_masked'")).SingleOrDefault() as string;
 
         await Click(editor, "Generate apply script");
         Assert.StartsWith("CREATE OR REPLACE SQL SECURITY INVOKER VIEW `dalmebex_test`.`people_masked`", editor.Find("pre").TextContent);
